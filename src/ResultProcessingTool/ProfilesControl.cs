@@ -247,13 +247,13 @@ namespace ResultProcessingTool
 
         /// <summary>
         /// Paste is offered only when the clipboard holds data in the "Profile Binary" format that
-        /// the copy handler is expected to place there.
+        /// the copy handler is expected to place there. An empty clipboard can give no data object.
         /// </summary>
         public bool CanPaste()
         {
             System.Windows.Forms.IDataObject data = System.Windows.Forms.Clipboard.GetDataObject();
             string format = DataFormats.GetFormat("Profile Binary").Name;
-            return !IsEditing && data.GetDataPresent(format);
+            return !IsEditing && data != null && data.GetDataPresent(format);
         }
 
         public bool IsEditing
@@ -1939,7 +1939,7 @@ namespace ResultProcessingTool
             /// </summary>
             public override Data GetMatchingChildData(String identifier, int index)
             {
-                DeserializationProfile profile = this.ProfileCollection.Profiles[index];
+                DeserializationProfile profile = index < this.ProfileCollection.Profiles.Count ? this.ProfileCollection.Profiles[index] : null;
                 if (profile != null && profile.GUID == identifier)
                 {
                     return this.GetChild(index);
