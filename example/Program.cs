@@ -176,6 +176,7 @@ namespace ProfilesExample
                 mProfiles.Insert(index, profile);
                 e.AddedIndices.Add(index++);
             }
+            mProfilesControl.UpdateRootProfileCollection();
         }
     }
 }

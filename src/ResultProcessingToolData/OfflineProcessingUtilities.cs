@@ -127,7 +127,8 @@ namespace ResultProcessingToolData
             {
                 try
                 {
-                    Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+                    string browser = Environment.OSVersion.Platform == PlatformID.Unix ? "xdg-open" : "explorer.exe";
+                    Process.Start(new ProcessStartInfo(browser, "\"" + folder + "\"") { UseShellExecute = false });
                 }
                 catch (Exception e)
                 {

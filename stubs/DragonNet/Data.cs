@@ -296,11 +296,13 @@ namespace DragonNet
         public Data GetChild(int index)
         {
             int count = GetNumChildren();
-            if (count != mChildCount)
+            if (count != mChildCount && mChildCount != -1)
             {
-                mChildren = new Dictionary<int, Data>();
-                mChildCount = count;
+                // Until the tree is rebuilt, nodes with an identifier keep their place; placeholders go.
+                mChildren = mChildren.Where(pair => pair.Key < count && !string.IsNullOrEmpty(pair.Value?.Identifier)).ToDictionary(pair => pair.Key, pair => pair.Value);
+                Panel?.StructureChanged();
             }
+            mChildCount = count;
             if (index < 0 || index >= count)
             {
                 return null;

@@ -20,7 +20,7 @@ namespace DragonNet
 
         private readonly List<Column> mColumns = new List<Column>();
         private readonly List<Data> mRows = new List<Data>();
-        private readonly List<Data> mSelected = new List<Data>();
+        private List<Data> mSelected = new List<Data>();
         private readonly VScrollBar mScrollBar = new VScrollBar { Dock = DockStyle.Right, Visible = false };
         private readonly ToolTip mToolTip = new ToolTip();
         private Data mRoot, mFocus, mAnchor, mPressed;
@@ -68,20 +68,21 @@ namespace DragonNet
             set
             {
                 Data oldRoot = mRoot;
-                List<Data> oldSelected = new List<Data>(mSelected);
-                Data oldFocus = mFocus;
                 mRoot = value;
-                mSelected.Clear();
-                mFocus = null;
                 if (value != null)
                 {
                     value.Panel = this;
                     value.ParentData = null;
                     value.Expanded = true;
-                    if (AutomaticStateHandling && oldRoot != null)
-                    {
-                        CarryState(oldRoot, value, oldSelected, oldFocus);
-                    }
+                }
+                if (value != null && oldRoot != null && AutomaticStateHandling)
+                {
+                    CarryState(oldRoot, value);
+                }
+                else
+                {
+                    mSelected.Clear();
+                    mFocus = mAnchor = null;
                 }
                 Changed();
             }
@@ -92,7 +93,7 @@ namespace DragonNet
         public int FocusCellRow
         {
             get { return mFocus == null ? -1 : mFocus.GetRow(); }
-            set { mFocus = GetRowData(value); Invalidate(); }
+            set { mFocus = mAnchor = GetRowData(value); Invalidate(); }
         }
 
         public Data FirstSelectedItem
@@ -139,7 +140,7 @@ namespace DragonNet
 
         public void SetFocusCell(int row, int columnId)
         {
-            mFocus = GetRowData(row);
+            mFocus = mAnchor = GetRowData(row);
             mFocusColumn = Math.Max(0, mColumns.FindIndex(column => column.Id == columnId));
             MakeSelectedItemVisible();
         }
@@ -215,10 +216,35 @@ namespace DragonNet
             Invalidate();
         }
 
+        /// <summary>
+        /// A node's row is that of the node now at its index path below the root, so a node of a replaced tree,
+        /// or one whose data has gone, stands for what now holds its place; -1 when that is not visible.
+        /// </summary>
         internal int RowOf(Data data)
         {
+            List<int> path = new List<int>();
+            for (Data node = data; node.ParentData != null; node = node.ParentData)
+            {
+                path.Add(node.Index);
+            }
+            Data current = mRoot;
+            for (int i = path.Count - 1; i >= 0 && current != null; i--)
+            {
+                current = current == mRoot || current.Expanded ? current.GetChild(path[i]) : null;
+            }
             EnsureRows();
-            return data.RowGeneration == mGeneration ? data.Row : -1;
+            return data.Panel == this && path.Count > 0 && current != null && current.RowGeneration == mGeneration ? current.Row : -1;
+        }
+
+        internal void StructureChanged()
+        {
+            mRowsDirty = true;
+            Invalidate();
+        }
+
+        private bool IsSelected(int row)
+        {
+            return row >= 0 && mSelected.Any(data => RowOf(data) == row);
         }
 
         internal void SetExpanded(Data data, bool expanded)
@@ -231,6 +257,7 @@ namespace DragonNet
             data.Expanded = expanded;
             data.StateCarried = true;
             Changed();
+            mSelected.RemoveAll(selected => RowOf(selected) < 0);
             ExpandStateChanged?.Invoke(this, new ExpandStateChangeEventArgs(data));
         }
 
@@ -256,11 +283,6 @@ namespace DragonNet
             if (mRoot != null)
             {
                 AddRows(mRoot, 0);
-            }
-            mSelected.RemoveAll(data => data.RowGeneration != mGeneration);
-            if (mFocus != null && mFocus.RowGeneration != mGeneration)
-            {
-                mFocus = null;
             }
             int visibleRows = Math.Max(1, (ClientSize.Height - HeaderHeight) / RowHeight);
             mScrollBar.Maximum = Math.Max(0, mRows.Count - 1);
@@ -300,7 +322,11 @@ namespace DragonNet
             }
         }
 
-        private void CarryState(Data oldNode, Data newNode, List<Data> oldSelected, Data oldFocus)
+        /// <summary>
+        /// Carries expansion, selection and focus from the old tree's nodes to the new tree's matching nodes;
+        /// a selected node without a match keeps its place by index.
+        /// </summary>
+        private void CarryState(Data oldNode, Data newNode)
         {
             foreach (Data oldChild in oldNode.CreatedChildren)
             {
@@ -311,17 +337,12 @@ namespace DragonNet
                 }
                 newChild.Expanded = oldChild.Expanded;
                 newChild.StateCarried = true;
-                if (oldSelected.Contains(oldChild))
-                {
-                    mSelected.Add(newChild);
-                }
-                if (oldFocus == oldChild)
-                {
-                    mFocus = newChild;
-                }
+                mSelected = mSelected.Select(selected => selected == oldChild ? newChild : selected).ToList();
+                mFocus = mFocus == oldChild ? newChild : mFocus;
+                mAnchor = mAnchor == oldChild ? newChild : mAnchor;
                 if (oldChild.Expanded)
                 {
-                    CarryState(oldChild, newChild, oldSelected, oldFocus);
+                    CarryState(oldChild, newChild);
                 }
             }
         }
@@ -398,15 +419,14 @@ namespace DragonNet
             {
                 for (int c = 0; c < mColumns.Count; c++)
                 {
-                    PaintCell(g, mRows[row], c, CellBounds(row, c));
+                    PaintCell(g, mRows[row], c, CellBounds(row, c), IsSelected(row));
                 }
             }
         }
 
-        private void PaintCell(Graphics g, Data data, int columnIndex, Rectangle cell)
+        private void PaintCell(Graphics g, Data data, int columnIndex, Rectangle cell, bool selected)
         {
             int columnId = mColumns[columnIndex].Id;
-            bool selected = mSelected.Contains(data);
             Color back = data.GetBackgroundColor(columnId, out bool hatch, out HatchStyle hatchStyle);
             using (Brush brush = selected ? new SolidBrush(SystemColors.Highlight) : hatch ? (Brush)new HatchBrush(hatchStyle, SystemColors.ControlDark, back) : new SolidBrush(back))
             {
@@ -512,7 +532,7 @@ namespace DragonNet
                     ClickCell(data, columnIndex, elementId, ModifierKeys, e);
                     mPressedAt = e.Location;
                 }
-                else if (e.Button == MouseButtons.Right && !mSelected.Contains(data))
+                else if (e.Button == MouseButtons.Right && !IsSelected(data.Row))
                 {
                     SelectByUser(data, Keys.None, SelectionChangeContext.Mouse);
                 }
@@ -527,7 +547,8 @@ namespace DragonNet
         internal void ClickCell(Data data, int columnIndex, int elementId, Keys modifiers, MouseEventArgs e)
         {
             int columnId = mColumns[columnIndex].Id;
-            bool wasFocusedCell = mFocus == data && mFocusColumn == columnIndex && mSelected.Count == 1 && mSelected[0] == data;
+            int row = RowOf(data);
+            bool wasFocusedCell = FocusCellRow == row && mFocusColumn == columnIndex && SelectedRows.SequenceEqual(new[] { row });
             if (elementId >= TIWElementArgs.FirstButton && elementId < TIWElementArgs.FirstText)
             {
                 if (IsEnabled(data, columnId, elementId))
@@ -536,7 +557,7 @@ namespace DragonNet
                 }
                 return;
             }
-            if (mSelected.Contains(data) && modifiers == Keys.None && mSelected.Count > 1)
+            if (IsSelected(row) && modifiers == Keys.None && SelectedRows.MultipleRowsSelected)
             {
                 mPressed = data;
                 return;
@@ -555,7 +576,7 @@ namespace DragonNet
             int row = data.GetRow();
             if (MultiSelect && modifiers == Keys.Control)
             {
-                if (!mSelected.Remove(data))
+                if (mSelected.RemoveAll(selected => RowOf(selected) == row) == 0)
                 {
                     mSelected.Add(data);
                 }
@@ -582,7 +603,7 @@ namespace DragonNet
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
-            if (e.Button == MouseButtons.Left && mSelected.Count > 0 && mEditor == null && mSelected.Contains(GetRowData(GetRowFromPoint(mPressedAt)))
+            if (e.Button == MouseButtons.Left && mEditor == null && IsSelected(GetRowFromPoint(mPressedAt))
                 && (Math.Abs(e.X - mPressedAt.X) > SystemInformation.DragSize.Width || Math.Abs(e.Y - mPressedAt.Y) > SystemInformation.DragSize.Height))
             {
                 mPressed = null;
@@ -872,10 +893,13 @@ namespace DragonNet
             public void SetRowHilite(int row, bool hilite, bool redraw)
             {
                 Data data = mPanel.GetRowData(row);
-                mPanel.mSelected.Remove(data);
-                if (hilite && data != null)
+                if (data != null)
                 {
-                    mPanel.mSelected.Add(data);
+                    mPanel.mSelected.RemoveAll(selected => mPanel.RowOf(selected) == row);
+                    if (hilite)
+                    {
+                        mPanel.mSelected.Add(data);
+                    }
                 }
                 mPanel.Invalidate();
             }
@@ -898,7 +922,7 @@ namespace DragonNet
 
             public IEnumerator<int> GetEnumerator()
             {
-                return mPanel.mSelected.Select(data => data.GetRow()).Where(row => row >= 0).OrderBy(row => row).ToList().GetEnumerator();
+                return mPanel.mSelected.Select(mPanel.RowOf).Where(row => row >= 0).Distinct().OrderBy(row => row).ToList().GetEnumerator();
             }
 
             IEnumerator IEnumerable.GetEnumerator()
