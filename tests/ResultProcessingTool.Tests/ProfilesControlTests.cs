@@ -19,7 +19,7 @@ namespace ResultProcessingTool.Tests
     {
         private static readonly MouseEventArgs LeftClick = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
 
-        private static string ImageKey(Data data, int column, int element)
+        internal static string ImageKey(Data data, int column, int element)
         {
             TIWImageArgs args = new TIWImageArgs { columnId = column, ctlId = (ElementId)element };
             data.GetImages(args);
@@ -283,6 +283,7 @@ namespace ResultProcessingTool.Tests
                 Assert.Equal(new[] { "Line2", "Line1 (2)" }, h.Collection.Profiles.Select(profile => profile.Name));
                 h.Control.DoPasteProfile(h);
                 Assert.Equal(new[] { "Line2", "Line1 (3)", "Line1 (2)" }, h.Collection.Profiles.Select(profile => profile.Name));
+                Assert.Equal("Line1 (3)", h.Text(h.Selected.Single()));
             }
         }
 
