@@ -417,9 +417,10 @@ namespace DragonNet
             }
             for (int row = mScrollBar.Value; row < mRows.Count && CellBounds(row, 0).Y < ClientSize.Height; row++)
             {
+                bool selected = IsSelected(row);
                 for (int c = 0; c < mColumns.Count; c++)
                 {
-                    PaintCell(g, mRows[row], c, CellBounds(row, c), IsSelected(row));
+                    PaintCell(g, mRows[row], c, CellBounds(row, c), selected);
                 }
             }
         }
