@@ -197,12 +197,7 @@ namespace ResultProcessingTool.Tests
             return target.GetType().GetMethods(Any).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(target, args);
         }
 
-        public List<string> LogMessages()
-        {
-            object handler = typeof(LogViewerControl).GetProperty("LogMessageHandler", Any).GetValue(LogViewer);
-            IList<LogMessage> messages = (IList<LogMessage>)handler.GetType().GetProperty("LogMessages", Any).GetValue(handler);
-            return messages.Select(message => message.Message).ToList();
-        }
+        public List<string> LogMessages() => LogViewerTests.Messages((WndPropertyPanel)LogViewer.Controls[0]);
 
         public void Dispose()
         {

@@ -20,7 +20,10 @@ namespace ResultProcessingTool.Tests
 
         private static WndPropertyPanel Panel(LogViewerControl viewer) => (WndPropertyPanel)viewer.Controls[0];
 
-        private static List<string> Messages(WndPropertyPanel panel)
+        /// <summary>
+        /// The message column of the log viewer's rows.
+        /// </summary>
+        internal static List<string> Messages(WndPropertyPanel panel)
         {
             List<string> messages = new List<string>();
             for (Data row = panel.RootObject?.GetChild(0); row != null; row = panel.RootObject.GetChild(messages.Count))
@@ -123,7 +126,7 @@ namespace ResultProcessingTool.Tests
                 h.Profile().Active = false;
                 Harness.Pump(() => !h.Profile().ActiveOrProcessing);
 
-                List<string> messages = Messages(Panel(h.LogViewer));
+                List<string> messages = h.LogMessages();
                 Assert.Contains("Profile 'Line1' activated.", messages);
                 Assert.Contains(messages, message => message.StartsWith("The file 'bad.tsr' could not be processed: "));
                 Assert.Contains(messages, message => message.StartsWith("The file 'good.tsr' was processed; report: " + h.Outbox()));
