@@ -332,7 +332,7 @@ namespace ResultProcessingTool
             bool showGlobalProfileActions = AnyMenuItemsVisible(mnuItemProcessFiles, mnuItemClearInbox, mnuItemClearOutbox);
 
             //File panel specific operations.
-            mnuItemRetryProcessing.Visible = unprocessedFiles != null && anyFilesWithError;
+            mnuItemRetryProcessing.Visible = unprocessedFiles != null && firstProfile != null && anyFilesWithError;
 
             mnuItemProcessSelectedFiles.Visible = unprocessedFiles != null && firstProfile != null;
             mnuItemProcessAgain.Visible = processedFiles != null;
@@ -3333,7 +3333,7 @@ namespace ResultProcessingTool
             {
                 get
                 {
-                    if (Profile.CallbacksFile != null && Profile.CallbacksFile.Path.Length >= 0)
+                    if (Profile.CallbacksFile != null && Profile.CallbacksFile.Path.Length > 0)
                     {
                         return Profile.CallbacksFile.Path;
                     }

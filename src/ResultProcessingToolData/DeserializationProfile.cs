@@ -312,6 +312,7 @@ namespace ResultProcessingToolData
             watcher.EnableRaisingEvents = true;
             field = folder;
             RefreshFiles();
+            NotifyChanged();
         }
 
         private void OnFolderChanged(object sender, FileSystemEventArgs e)

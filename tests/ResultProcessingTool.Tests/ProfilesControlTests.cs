@@ -148,7 +148,7 @@ namespace ResultProcessingTool.Tests
         [Fact]
         public void P5_ProcessSelectedFilesForcesAndRetryIsOfferedOnlyForFilesWithErrors()
         {
-            using (Harness h = new Harness("Line1"))
+            using (Harness h = new Harness("Line1", "Line2"))
             {
                 Harness.WriteTsr(h.Inbox(), "partial.tsr", "ID=P\nStep 1 Passed\n");
                 string bad = Harness.WriteTsr(h.Inbox(), "bad.tsr", "no id\nEND\n");
@@ -161,6 +161,11 @@ namespace ResultProcessingTool.Tests
                 Assert.Contains("<Error> bad.tsr", h.Rows());
                 h.Select("bad.tsr", "good.tsr");
                 Assert.DoesNotContain("Retry Processing in 'Line1'", h.MenuTexts());
+                Harness.WriteTsr(h.Inbox(1), "bad2.tsr", "no id\nEND\n");
+                h.Rebuild();
+                h.Profile(1).Process(h.Profile(1).UnprocessedFiles.Single(), false);
+                h.Select("bad.tsr", "bad2.tsr");
+                Assert.DoesNotContain(h.MenuTexts(), text => text.StartsWith("Retry Processing"));
                 h.Click("bad.tsr");
                 File.WriteAllText(bad, "ID=B\nEND\n");
                 h.MenuClick("Retry Processing");
@@ -481,9 +486,11 @@ namespace ResultProcessingTool.Tests
             {
                 string inbox = Path.Combine(h.Folder, "new inbox");
                 Directory.CreateDirectory(inbox);
+                Data root = h.Panel.RootObject;
                 Dialogs.Answer(() => h.Click("Inbox", Keys.None, 1, 20), DialogResult.OK,
                     form => ((FolderBrowserDialog)form.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).SelectedPath = inbox);
                 Assert.Equal(inbox, h.Profile().InboxDirectory);
+                Assert.True(Harness.Pump(() => h.Panel.RootObject != root));
 
                 h.Profile().Active = true;
                 Assert.False(Enabled(h.Data("Outbox"), Harness.Value, 20));
@@ -659,6 +666,8 @@ namespace ResultProcessingTool.Tests
                 h.Click("Inbox (1)");
                 Assert.Equal(new[] { h.Inbox() }, h.Control.SelectedPaths);
                 Assert.Null(h.Control.SelectedRawResultsFilePaths);
+                h.Click("Callbacks File");
+                Assert.Null(h.Control.SelectedPaths);
             }
         }
     }
