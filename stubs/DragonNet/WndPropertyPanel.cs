@@ -55,7 +55,7 @@ namespace DragonNet
         public Point ScrollPosition
         {
             get { return new Point(0, mScrollBar.Value); }
-            set { mScrollBar.Value = Math.Max(0, Math.Min(value.Y, mScrollBar.Maximum)); }
+            set { mScrollBar.Value = Math.Max(0, Math.Min(value.Y, mScrollBar.Maximum - mScrollBar.LargeChange + 1)); }
         }
 
         /// <summary>
@@ -340,10 +340,7 @@ namespace DragonNet
                 mSelected = mSelected.Select(selected => selected == oldChild ? newChild : selected).ToList();
                 mFocus = mFocus == oldChild ? newChild : mFocus;
                 mAnchor = mAnchor == oldChild ? newChild : mAnchor;
-                if (oldChild.Expanded)
-                {
-                    CarryState(oldChild, newChild);
-                }
+                CarryState(oldChild, newChild);
             }
         }
 
@@ -682,7 +679,7 @@ namespace DragonNet
             Keys key = keyData & Keys.KeyCode;
             Keys modifiers = keyData & Keys.Modifiers;
             int row = FocusCellRow;
-            if (key == Keys.A && modifiers == Keys.Control && MultiSelect && mRows.Count > 0)
+            if (key == Keys.A && modifiers == Keys.Control && MultiSelect && row >= 0)
             {
                 mSelected.Clear();
                 mSelected.AddRange(mRows);

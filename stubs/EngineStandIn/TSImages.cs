@@ -2,6 +2,7 @@
 // host's art, so each image key that the two controls ask for is a blank placeholder image in the list.
 using NationalInstruments.TestStand.Interop.API;
 using System.Drawing;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace NationalInstruments.TestStand.TSUtils
@@ -19,10 +20,14 @@ namespace NationalInstruments.TestStand.TSUtils
             "view_report.ico"
         };
 
+        private static int mUsers;
+
         public static ImageList ImageList { get; private set; }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Initialize(Engine engine)
         {
+            mUsers++;
             if (ImageList != null)
             {
                 return;
@@ -34,8 +39,17 @@ namespace NationalInstruments.TestStand.TSUtils
             }
         }
 
+        /// <summary>
+        /// Pairs with Initialize: the list is disposed when its last user releases it (a finalizer may call this).
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void ReleaseImageList()
         {
+            if (--mUsers > 0)
+            {
+                return;
+            }
+            mUsers = 0;
             ImageList?.Dispose();
             ImageList = null;
         }

@@ -59,6 +59,18 @@ namespace ResultProcessingTool.Tests
                 h.Rebuild();
                 Assert.Equal("b_Report.txt", h.Text(h.Selected.Single()));
                 Assert.Contains("No results files", h.Rows());
+                h.Data("Line2").Collapse();
+                h.Rebuild();
+                h.Data("Line2").Expand();
+                Assert.True(h.Data("Inbox (0)").IsExpanded());
+
+                Harness.Invoke(h.Panel, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 40, 40, -120));
+                Assert.Equal(0, h.Panel.ScrollPosition.Y);
+                using (ProfilesControl other = new ProfilesControl())
+                {
+                    other.InitializeControl(h.Profile().Engine);
+                }
+                Assert.Equal("NI_OfflineProcessingUtility\\profile_paused.ico", ImageKey(h.Data("Line1"), Harness.Name, 10));
             }
         }
 
@@ -599,6 +611,8 @@ namespace ResultProcessingTool.Tests
                 h.Good("a.tsr");
                 h.Good("b.tsr");
                 h.Rebuild();
+                h.Key(Keys.Control | Keys.A);
+                Assert.Empty(h.Selected);
                 h.Select("Line1", "Inbox (2)");
                 Assert.Equal(new[] { "Inbox (2)" }, h.Selected.Select(row => h.Text(row)));
                 h.Click("Outbox", Keys.Shift);
