@@ -672,7 +672,7 @@ namespace DragonNet
 
         /// <summary>
         /// Arrows move the focus (Shift extends the selection), Left and Right collapse and expand, * expands
-        /// all, F2 edits the focused cell and Ctrl+A selects all rows.
+        /// all, F2 edits the focused cell and Ctrl+A selects all rows while a visible row has the focus.
         /// </summary>
         internal void HandleKey(Keys keyData)
         {
