@@ -180,9 +180,13 @@ namespace ResultProcessingToolData
                 Log(LoggingLevel.Warning, "LOG_FILE_NOT_READY", name);
                 return;
             }
+            // A state that leaves Queued is set under the inbox lock, so that a concurrent RefreshFiles can't undo it.
             if (!rawResultsFile.IsComplete && !forceStart)
             {
-                file.ProcessingState = ProcessingState.MissingData;
+                lock (mInboxSync)
+                {
+                    file.ProcessingState = ProcessingState.MissingData;
+                }
                 Log(LoggingLevel.Warning, "LOG_FILE_MISSING_DATA", name);
                 return;
             }
@@ -190,7 +194,10 @@ namespace ResultProcessingToolData
             {
                 LastProgressDisplayText = OfflineProcessingUtilities.Translate(Engine, "PROCESSING_STATUS_PROCESSING")
             };
-            file.ProcessingState = ProcessingState.Processing;
+            lock (mInboxSync)
+            {
+                file.ProcessingState = ProcessingState.Processing;
+            }
             NotifyChanged();
             string reportPath;
             try
