@@ -579,14 +579,14 @@ namespace ResultProcessingTool
 
         /// <summary>
         /// The payload is fetched by type, so only drags started by this control carry a
-        /// DragDropData.
+        /// DragDropData; drags from elsewhere carry none and are refused.
         /// </summary>
         internal void QueryDragEffect(DragEventArgs drgEvent, Func<DragDropData, bool> checkingFunction)
         {
             Type type = typeof(DragDropData);
             DragDropData dropData = (DragDropData)drgEvent.Data.GetData(type);
 
-            if (checkingFunction(dropData))
+            if (dropData != null && checkingFunction(dropData))
             {
                 drgEvent.Effect = DragDropEffects.All;
             }

@@ -273,6 +273,11 @@ namespace ResultProcessingTool.Tests
                 h.Rebuild();
                 Assert.Equal(new[] { "Line1", "Line2" }, h.Collection.Profiles.Select(profile => profile.Name));
                 Assert.Equal("Line2", h.Text(h.Selected.Single()));
+
+                // The host removes the last profile and rebuilds before the tree is drawn again.
+                h.Collection.Remove(h.Profile(1));
+                h.Control.UpdateRootProfileCollection();
+                Assert.DoesNotContain("Line2", h.Rows());
             }
         }
 
@@ -365,7 +370,7 @@ namespace ResultProcessingTool.Tests
             }
         }
 
-        private static DragDropEffects Drop(Harness h, string target)
+        private static DragDropEffects Drop(Harness h, string target, object payload = null)
         {
             Type type = typeof(ProfilesControl).GetNestedType("DragDropData", BindingFlags.NonPublic);
             object data = Activator.CreateInstance(type);
@@ -377,7 +382,7 @@ namespace ResultProcessingTool.Tests
             int targetRow = h.Row(target);
             int y = Enumerable.Range(0, h.Panel.Height).First(candidate => h.Panel.GetRowFromPoint(new Point(40, candidate)) == targetRow);
             Point screen = h.Panel.PointToScreen(new Point(40, y));
-            DragEventArgs args = new DragEventArgs(new DataObject(data), 0, screen.X, screen.Y, DragDropEffects.Move, DragDropEffects.None);
+            DragEventArgs args = new DragEventArgs(new DataObject(payload ?? data), 0, screen.X, screen.Y, DragDropEffects.Move, DragDropEffects.None);
             Harness.Invoke(h.Panel, "OnDragOver", args);
             if (args.Effect != DragDropEffects.None)
             {
@@ -405,6 +410,7 @@ namespace ResultProcessingTool.Tests
                 Assert.False(File.Exists(Path.ChangeExtension(processed, ".info")));
 
                 h.Select("a.tsr");
+                Assert.Equal(DragDropEffects.None, Drop(h, "Outbox (0)", "text dragged from another program"));
                 Assert.Equal(DragDropEffects.All, Drop(h, "Outbox (0)"));
                 Assert.True(File.Exists(Path.Combine(h.Outbox(), "a.tsr")));
 
