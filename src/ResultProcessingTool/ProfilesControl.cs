@@ -1324,7 +1324,7 @@ namespace ResultProcessingTool
         /// <param name="profileName">The profile to check for files.  Leave as null to select from all profiles.</param>
         /// <param name="selectFunction">The function to check a path with.  Returns true to select a file.</param>
         /// <returns>True if a file was selected.</returns>
-        public bool SelectFile(string profileName, Func<string, bool> SelectFunction, params Func<string, string>[] PreparePathFunctions)
+        public bool SelectFile(string profileName, Func<string, bool> selectFunction, params Func<string, string>[] preparePathFunctions)
         {
             if (!Initialized)
             {
@@ -1352,15 +1352,15 @@ namespace ResultProcessingTool
                     if (fileData != null)
                     {
                         string path = fileData.File.FilePath;
-                        foreach (Func<string, string> PreparePath in PreparePathFunctions)
+                        foreach (Func<string, string> preparePath in preparePathFunctions)
                         {
-                            if (PreparePath != null)
+                            if (preparePath != null)
                             {
-                                path = PreparePath(path);
+                                path = preparePath(path);
                             }
                         }
 
-                        if (fileData != null && SelectFunction(path))
+                        if (fileData != null && selectFunction(path))
                         {
                             int row = fileData.GetRow();
                             if (row == -1)
@@ -1382,15 +1382,15 @@ namespace ResultProcessingTool
                     if (fileData != null)
                     {
                         string path = fileData.File.FilePath;
-                        foreach (Func<string, string> PreparePath in PreparePathFunctions)
+                        foreach (Func<string, string> preparePath in preparePathFunctions)
                         {
-                            if (PreparePath != null)
+                            if (preparePath != null)
                             {
-                                path = PreparePath(path);
+                                path = preparePath(path);
                             }
                         }
 
-                        if (fileData != null && SelectFunction(path))
+                        if (fileData != null && selectFunction(path))
                         {
                             int row = fileData.GetRow();
                             if (row == -1)
@@ -2666,8 +2666,8 @@ namespace ResultProcessingTool
             /// <summary>
             /// A file row is identified by its path, so the row is re-found after its index shifts.
             /// </summary>
-            public UnprocessedFileData(ProfilesControl nav, int index, UnprocessedFile file, DeserializationProfile profile)
-                : base(nav, profile, index, file.FilePath)
+            public UnprocessedFileData(ProfilesControl parent, int index, UnprocessedFile file, DeserializationProfile profile)
+                : base(parent, profile, index, file.FilePath)
             {
                 this.File = file;
             }
@@ -3086,8 +3086,8 @@ namespace ResultProcessingTool
 
             public override int Depth { get { return 3; } }
 
-            public ProcessedFileData(ProfilesControl nav, int index, ProcessedFile file, DeserializationProfile profile)
-                : base(nav, profile, index, file.FilePath)
+            public ProcessedFileData(ProfilesControl parent, int index, ProcessedFile file, DeserializationProfile profile)
+                : base(parent, profile, index, file.FilePath)
             {
                 this.File = file;
             }
@@ -3199,8 +3199,8 @@ namespace ResultProcessingTool
 
             public override int Depth { get { return 4; } }
 
-            public ReportData(ProfilesControl nav, int index, string reportPath, DeserializationProfile profile)
-                : base(nav, profile, index, reportPath)
+            public ReportData(ProfilesControl parent, int index, string reportPath, DeserializationProfile profile)
+                : base(parent, profile, index, reportPath)
             {
                 this.ReportPath = reportPath;
             }
