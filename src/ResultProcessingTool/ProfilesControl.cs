@@ -144,8 +144,6 @@ namespace ResultProcessingTool
                 }
                 else if ((e.ModifierKeys == Keys.Control) || (e.ModifierKeys == Keys.Shift))
                 {
-                    SelectedRows.Clone();
-
                     ProfileControlData lastRowSelected = mProfilesPanel.GetRowData(e.LastRowChanged) as ProfileControlData;
                     foreach (int row in SelectedRows.Clone())
                     {
@@ -583,8 +581,7 @@ namespace ResultProcessingTool
         /// </summary>
         internal void QueryDragEffect(DragEventArgs drgEvent, Func<DragDropData, bool> checkingFunction)
         {
-            Type type = typeof(DragDropData);
-            DragDropData dropData = (DragDropData)drgEvent.Data.GetData(type);
+            DragDropData dropData = (DragDropData)drgEvent.Data.GetData(typeof(DragDropData));
 
             if (dropData != null && checkingFunction(dropData))
             {
@@ -1157,12 +1154,11 @@ namespace ResultProcessingTool
                             return null;
                         }
                     }
-                    List<string> deletablePathResult = new List<string>(deletablePaths);
                     if (deletablePaths.Count == 0)
                     {
                         return null;
                     }
-                    return deletablePathResult;
+                    return new List<string>(deletablePaths);
                 }
                 return null;
             }
@@ -1304,9 +1300,8 @@ namespace ResultProcessingTool
             Data data = rootData.GetChild(indices[0]);
             for (int i = 1; i < indices.Length; i++)
             {
-                int cursor = indices[i];
                 data.Expand();
-                data = data.GetChild(cursor);
+                data = data.GetChild(indices[i]);
             }
             return data.GetRow();
         }
@@ -2813,8 +2808,7 @@ namespace ResultProcessingTool
             {
                 if (args.ValueContext == ValueContext.Tooltip)
                 {
-                    string tooltip = GetLabelForProcessingState() + "\n" + GetTooltipForProcessingState();
-                    return tooltip;
+                    return GetLabelForProcessingState() + "\n" + GetTooltipForProcessingState();
                 }
                 else
                 {
@@ -3151,8 +3145,7 @@ namespace ResultProcessingTool
 
                     string tsrIDLabel = Utils.Translate("TSR_ID", tsrID);
 
-                    string tooltip = fileName + "\n" + File.FilePath + "\n" + tsrIDLabel;
-                    return tooltip;
+                    return fileName + "\n" + File.FilePath + "\n" + tsrIDLabel;
                 }
 
                 return fileName;
