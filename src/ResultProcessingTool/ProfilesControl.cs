@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Forms;
 using DragonNet;
-using ResultProcessingTool;
 using NationalInstruments.TestStand.Interop.API;
 using NationalInstruments.TestStand.TSDotNetControls;
 using NationalInstruments.TestStand.TSUtils;
@@ -179,7 +178,7 @@ namespace ResultProcessingTool
                         return;
                     }
 
-                    for (int i = 0; i < (parentData.GetNumChildren()); i++)
+                    for (int i = 0; i < parentData.GetNumChildren(); i++)
                     {
                         Data childData = parentData.GetChild(i);
                         SelectedRows.SetRowHilite(childData.GetRow(), true, false);
@@ -1355,7 +1354,7 @@ namespace ResultProcessingTool
                             }
                         }
 
-                        if (fileData != null && selectFunction(path))
+                        if (selectFunction(path))
                         {
                             int row = fileData.GetRow();
                             if (row == -1)
@@ -1385,7 +1384,7 @@ namespace ResultProcessingTool
                             }
                         }
 
-                        if (fileData != null && selectFunction(path))
+                        if (selectFunction(path))
                         {
                             int row = fileData.GetRow();
                             if (row == -1)
@@ -2505,7 +2504,7 @@ namespace ResultProcessingTool
             /// </summary>
             public override bool GetEnabled(TIWEnabledAttributes args)
             {
-                if ((args.columnId == (int)ColumnId.Value))
+                if (args.columnId == (int)ColumnId.Value)
                 {
                     if (Profile.ActiveOrProcessing)
                     {
@@ -3277,7 +3276,7 @@ namespace ResultProcessingTool
                     args.ImageList = TSImages.ImageList;
                     if (args.ctlId == (ElementId)eControlIds.IDC_FILE_STATUS_PROCESSED)
                     {
-                        if (args.ctlId == (ElementId)eControlIds.IDC_FILE_STATUS_PROCESSED && LongFile.Exists(ReportPath))
+                        if (LongFile.Exists(ReportPath))
                         {
                             args.ImageIndices.Add(TSImages.ImageList.Images.IndexOfKey("NI_OfflineProcessingUtility\\report.ico"));
                         }
@@ -3433,22 +3432,19 @@ namespace ResultProcessingTool
                 if (args.columnId == (int)ColumnId.Value)
                 {
                     args.ImageList = TSImages.ImageList;
-                    if (args.columnId == (int)ColumnId.Value)
+                    if (args.ctlId == (ElementId)eControlIds.IDC_CALLBACKS_BROWSE)
                     {
-                        if (args.ctlId == (ElementId)eControlIds.IDC_CALLBACKS_BROWSE)
+                        args.ImageIndices.Add(TSImages.ImageList.Images.IndexOfKey("NI_OfflineProcessingUtility\\ni_browse.ico"));
+                    }
+                    else if (args.ctlId == (ElementId)eControlIds.IDC_CALLBACKS_REMOVE)
+                    {
+                        args.ImageIndices.Add(TSImages.ImageList.Images.IndexOfKey("NI_OfflineProcessingUtility\\callbacks_remove.ico"));
+                    }
+                    else if (args.ctlId == CALLBACKS_STATUS_IMAGE_ID && Profile.CallbacksFile != null)
+                    {
+                        if (!Profile.CallbacksFile.IsValidCallbacksFilePath)
                         {
-                            args.ImageIndices.Add(TSImages.ImageList.Images.IndexOfKey("NI_OfflineProcessingUtility\\ni_browse.ico"));
-                        }
-                        else if (args.ctlId == (ElementId)eControlIds.IDC_CALLBACKS_REMOVE)
-                        {
-                            args.ImageIndices.Add(TSImages.ImageList.Images.IndexOfKey("NI_OfflineProcessingUtility\\callbacks_remove.ico"));
-                        }
-                        else if (args.ctlId == CALLBACKS_STATUS_IMAGE_ID && Profile.CallbacksFile != null)
-                        {
-                            if (!Profile.CallbacksFile.IsValidCallbacksFilePath)
-                            {
-                                args.ImageIndices.Add(TSImages.ImageList.Images.IndexOfKey("NI_OfflineProcessingUtility\\callbacks_invalid.ico"));
-                            }
+                            args.ImageIndices.Add(TSImages.ImageList.Images.IndexOfKey("NI_OfflineProcessingUtility\\callbacks_invalid.ico"));
                         }
                     }
                 }
