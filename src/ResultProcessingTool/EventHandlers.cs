@@ -223,7 +223,7 @@ namespace ResultProcessingTool
 
         /// <summary>
         /// Gets or sets indices referring to the positions at which the pasted <see cref="DeserializationProfile"/>
-        /// objects were inserted into the <see cref="DeserializationProfileHandler.Profiles"/> collecstion.
+        /// objects were inserted into the <see cref="DeserializationProfileHandler.Profiles"/> collection.
         /// </summary>
         public IList<int> AddedIndices { get; set; }
     }

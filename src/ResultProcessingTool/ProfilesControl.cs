@@ -967,7 +967,7 @@ namespace ResultProcessingTool
         }
         #endregion
 
-        //This function will return null when data cannot be case to type T.  If we use
+        //This function will return null when data cannot be cast to type T.  If we use
         //the IWData indexer of a WndPropertyPanel, it will crash instead of returning null.
         private static T SafeGetRowData<T>(WndPropertyPanel panel, int row) where T : Data
         {
