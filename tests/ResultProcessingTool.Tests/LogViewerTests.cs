@@ -39,7 +39,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void L1_MessagesLoggedBeforeAndAfterAttachingShowWithTimeLevelIconAndAFilledMessageColumn()
+        public void MessagesLoggedBeforeAndAfterAttachingShowWithTimeLevelIconAndAFilledMessageColumn()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -71,7 +71,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void L2_CtrlCCopiesTheSelectedMessagesWithTheirLevelsAndNothingSelectedLeavesTheClipboard()
+        public void CtrlCCopiesTheSelectedMessagesWithTheirLevelsAndNothingSelectedLeavesTheClipboard()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -98,7 +98,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void L3_CloseHandlerStopsTheUpdates()
+        public void CloseHandlerStopsTheUpdates()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -115,7 +115,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void L4_ProcessingOutcomesAndErrorsOfTheDataLayerAreLogged()
+        public void ProcessingOutcomesAndErrorsOfTheDataLayerAreLogged()
         {
             using (Harness h = new Harness("Line1"))
             {

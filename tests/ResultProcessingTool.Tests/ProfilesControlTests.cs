@@ -37,7 +37,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P1_TreeShowsEachProfileWithItsBoxesFilesAndReportsAndKeepsStateOverARebuild()
+        public void TreeShowsEachProfileWithItsBoxesFilesAndReportsAndKeepsStateOverARebuild()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
@@ -75,7 +75,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P2_ContextMenuFollowsTheSelection()
+        public void ContextMenuFollowsTheSelection()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
@@ -109,7 +109,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P3_ProcessFilesCopiesTheChosenFilesAndProcessesASingleOneAtOnce()
+        public void ProcessFilesCopiesTheChosenFilesAndProcessesASingleOneAtOnce()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -133,7 +133,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P4_ClearInboxAndOutboxDeleteAfterAConfirmationAndKeepNotReadyFiles()
+        public void ClearInboxAndOutboxDeleteAfterAConfirmationAndKeepNotReadyFiles()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -158,7 +158,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P5_ProcessSelectedFilesForcesAndRetryIsOfferedOnlyForFilesWithErrors()
+        public void ProcessSelectedFilesForcesAndRetryIsOfferedOnlyForFilesWithErrors()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
@@ -190,7 +190,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P6_ProcessAgainMovesProcessedFilesBackToTheInbox()
+        public void ProcessAgainMovesProcessedFilesBackToTheInbox()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -204,7 +204,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P7_MoveToOutboxHandsTheSelectedInboxFilesToTheHost()
+        public void MoveToOutboxHandsTheSelectedInboxFilesToTheHost()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -218,7 +218,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P8_DeleteSelectedFilesDeletesDeletablePathsAndSelectsANeighbour()
+        public void DeleteSelectedFilesDeletesDeletablePathsAndSelectsANeighbour()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -247,7 +247,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P9_NewProfileIsAddedSelectedAndShown()
+        public void NewProfileIsAddedSelectedAndShown()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -260,7 +260,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P10_DeleteProfilesAsksThenRemovesThemAndSelectsANeighbour()
+        public void DeleteProfilesAsksThenRemovesThemAndSelectsANeighbour()
         {
             using (Harness h = new Harness("Line1", "Line2", "Line3"))
             {
@@ -282,7 +282,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P11_CopyCutAndPasteProfiles()
+        public void CopyCutAndPasteProfiles()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
@@ -310,7 +310,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P12_ActivateAndPauseFromTheRowButtonsAndTheStatusIconFollows()
+        public void ActivateAndPauseFromTheRowButtonsAndTheStatusIconFollows()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
@@ -337,7 +337,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P13_BrowseToFolderCopyPathsAndCopyTsrIds()
+        public void BrowseToFolderCopyPathsAndCopyTsrIds()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -393,7 +393,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P14_DragFilesBetweenInboxesAndOutboxesRefusingDropsThatDoNothing()
+        public void DragFilesBetweenInboxesAndOutboxesRefusingDropsThatDoNothing()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
@@ -423,7 +423,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P15_ShowReportFromADoubleClickOrTheViewButton()
+        public void ShowReportFromADoubleClickOrTheViewButton()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -443,7 +443,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P16_RenameAProfileInPlaceRefusingEmptyAndDuplicateNames()
+        public void RenameAProfileInPlaceRefusingEmptyAndDuplicateNames()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
@@ -471,7 +471,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P17_ChooseAConfigurationSetAndRaiseTheNewAndEditEvents()
+        public void ChooseAConfigurationSetAndRaiseTheNewAndEditEvents()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -498,7 +498,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P18_ChangeTheInboxAndOutboxFoldersWithTheBrowseButtons()
+        public void ChangeTheInboxAndOutboxFoldersWithTheBrowseButtons()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -520,7 +520,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P19_CallbacksFileIsChosenRemovedAndShownInvalidWithItsLoadError()
+        public void CallbacksFileIsChosenRemovedAndShownInvalidWithItsLoadError()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -546,7 +546,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P20_TooltipsShowStateIdMissingReportsAndButtons()
+        public void TooltipsShowStateIdMissingReportsAndButtons()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -574,7 +574,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P21_SelectFileAndSelectReportExpandTheirParents()
+        public void SelectFileAndSelectReportExpandTheirParents()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
@@ -591,7 +591,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P22_ExpandedStateIsSavedAndRestored()
+        public void ExpandedStateIsSavedAndRestored()
         {
             using (Harness h = new Harness("Line.1", "Line2"))
             {
@@ -610,7 +610,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P23_MultiSelectionKeepsToOneLevelAndSelectAllSelectsSiblings()
+        public void MultiSelectionKeepsToOneLevelAndSelectAllSelectsSiblings()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
@@ -634,7 +634,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P24_ExpandCollapseLoadReportsAndExpandAll()
+        public void ExpandCollapseLoadReportsAndExpandAll()
         {
             using (Harness h = new Harness("Line1"))
             {
@@ -664,7 +664,7 @@ namespace ResultProcessingTool.Tests
         }
 
         [Fact]
-        public void P25_QueriesForTheHost()
+        public void QueriesForTheHost()
         {
             using (Harness h = new Harness("Line1", "Line2"))
             {
