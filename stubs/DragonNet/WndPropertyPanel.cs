@@ -412,9 +412,10 @@ namespace DragonNet
                 ControlPaint.DrawButton(g, header, ButtonState.Flat);
                 TextRenderer.DrawText(g, mColumns[c].Text, Font, header, ForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
             }
+            HashSet<int> selectedRows = new HashSet<int>(SelectedRows);
             for (int row = mScrollBar.Value; row < mRows.Count && CellBounds(row, 0).Y < ClientSize.Height; row++)
             {
-                bool selected = IsSelected(row);
+                bool selected = selectedRows.Contains(row);
                 for (int c = 0; c < mColumns.Count; c++)
                 {
                     PaintCell(g, mRows[row], c, CellBounds(row, c), selected);
